@@ -1,0 +1,75 @@
+#region Using Directives
+
+using System;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+
+#endregion
+
+namespace cp_mxc
+{
+    partial class ProfileNxNEngine : IProfileNxNEngine, IDisposable
+    {
+        private unsafe IEngineSIMDNxN* pEngine;
+        private unsafe IEngineCalBlack* pEngine2;
+        private unsafe Lins* lin;
+
+        private QUARORIO.ColorManagement.Profile.Profile calibration;
+        mxcEngines usedEngine;
+
+	    #region private unsafe methods 
+
+        /// <summary>
+        /// Frees the three native objects and nulls the pointers so that a repeat call passes null.
+        /// </summary>
+        private unsafe void Cleanup()
+        {
+            Module1.deleteEngineProfileNxN(pEngine);
+            Module1.deleteEngineProfileCalBlack(pEngine2);
+            Module1.freeLin(lin);
+
+	        pEngine=(IEngineSIMDNxN *) 0;
+            pEngine2 = (IEngineCalBlack*)0;
+            lin = (Lins*)0; 
+        }
+
+        #endregion //Unsafe Methods
+
+        #region Constructors and Destructors
+
+        unsafe public ProfileNxNEngine(mxcEngines iEngine)
+        {
+	        pEngine=(IEngineSIMDNxN *) 0;
+            pEngine2 = (IEngineCalBlack*)0;
+            lin = (Lins*)0;
+            usedEngine = iEngine;
+        }
+
+        #endregion //Constructors and Destructors
+     
+	    #region IDisposable Pattern implementation
+	    /// <summary>
+	    /// Standard implemenation of the IDisposable pattern. If you have a 
+	    /// derived class with its own cleanup, overload Dispose(Boolean) in 
+	    /// the derived class.
+	    /// </summary>
+            [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+        protected virtual void Dispose( [MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+	        // Native objects are released only on the finalizer path; an explicit Dispose leaves
+	        // them to that path.
+	        if ( !disposing )
+	        {
+		        Cleanup();   
+	        }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion //IDisposable Pattern implementation
+    }
+}
