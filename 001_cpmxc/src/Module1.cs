@@ -72,127 +72,169 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	public static extern unsafe void* EncodePointer(void* _Ptr);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe F32vec4* ConstructF32vec4(F32vec4* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DestroyEngine3x6(CEngineSIMD3x6* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe Iu16vec8* ConstructIu16vec8(Iu16vec8* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ushort* Iu16vec8Element(Iu16vec8* p0, int p1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe F32vec8* ConstructF32vec8(F32vec8* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe float* F32vec8Element(F32vec8* p0, int p1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void ApplyBlackProfile(CCalBlackSIMD* p0, ushort* p1, ushort* p2, uint p3);
+	internal static unsafe void ApplyBlackProfile(CCalBlackSIMD* p0, ushort* p1, ushort* p2, uint p3)
+	{
+		int stride = *(int*)((nint)p0 + CCalBlackSIMD.InputStride);
+		int kChannel = *(int*)((nint)p0 + CCalBlackSIMD.KChannel);
+		int colors = *(int*)((nint)p0 + CCalBlackSIMD.ColorCount);
+		for (uint pixel = 0; pixel < p3; pixel++)
+		{
+			// Without a K channel the pixel takes the row of K level 0.
+			int k = kChannel < 0 ? 0 : p1[pixel * stride + kChannel];
+			ushort* row = (ushort*)(16 * k + 16 + (nint)p0);
+			for (int lane = 0; lane < 8; lane++)
+			{
+				p2[lane] = row[lane];
+			}
+			// The K level travels to ApplyBlackLimit in the lane after the last colour.
+			p2[colors] = (ushort)k;
+			p2 += 8;
+		}
+	}
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void ApplyBlackLimit(CCalBlackSIMD* p0, ushort* p1, ushort* p2, uint p3, int p4, ushort* p5);
+	internal static unsafe void ApplyBlackLimit(CCalBlackSIMD* p0, ushort* p1, ushort* p2, uint p3, int p4, ushort* p5)
+	{
+		int stride = *(int*)((nint)p0 + CCalBlackSIMD.OutputStride);
+		double* limits = (double*)((nint)p0 + CCalBlackSIMD.Limits);
+		for (uint pixel = 0; pixel < p3; pixel++)
+		{
+			ushort* black = p1 + 8 * pixel;
+			ushort* output = p2 + pixel * stride;
+			int k = black[p4];
+			for (int channel = 0; channel < p4; channel++)
+			{
+				// The colour is capped at this K level's limit, then the black row is added.
+				double value = Math.Min(output[channel], limits[channel * 65536 + k] * 65535.0) + black[channel];
+				output[channel] = (ushort)(Math.Min(value, 65535.0) + 0.5);
+				if (p5 != null)
+				{
+					output[channel] = p5[channel * 65536 + output[channel]];
+				}
+			}
+		}
+	}
 
 	[DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void* LocalFree(void* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void delete(void* p0, uint p1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DeleteSized(void* p0, uint p1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe std.exception* CopyException(std.exception* p0, std.exception* p1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DestroyException(std.exception* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe cp_mxc.Lins* GetLinsInstance();
+	internal static unsafe cp_mxc.Lins* GetLinsInstance()
+	{
+		return (cp_mxc.Lins*)NewBlock((uint)sizeof(cp_mxc.Lins));
+	}
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DestroyLins(cp_mxc.Lins* p0);
+	internal static unsafe void DestroyLins(cp_mxc.Lins* p0)
+	{
+		DeleteBlock(p0);
+	}
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern int GetSseVersion();
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void* _aligned_malloc(uint p0, uint p1);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* NewBlock(uint p0);
+	internal static unsafe void* NewBlock(uint p0)
+	{
+		return Marshal.AllocHGlobal((nint)p0).ToPointer();
+	}
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DeleteBlock(void* p0);
+	internal static unsafe void DeleteBlock(void* p0)
+	{
+		Marshal.FreeHGlobal((nint)p0);
+	}
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* NewArray(uint p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DeleteArray(void* p0);
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void _aligned_free(void* p0);
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* _getFiberPtrId();
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
 
 	[DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint p0);
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void abort();
 
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void __security_init_cookie();
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void terminate();
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
@@ -412,7 +454,7 @@ internal partial class Module1
 
 	internal static void RegisterModuleUninitializer(EventHandler handler)
 	{
-		e.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		CrtSupport.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	[SecuritySafeCritical]

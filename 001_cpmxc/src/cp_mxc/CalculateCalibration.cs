@@ -14,7 +14,7 @@ namespace cp_mxc
   ]
   public class CalculateCalibration: ICalculateCalibration, ICalculateLinearisationManaged
   {
-    static Type _typeLinearizer;
+    static Type _typeLinearizer = typeof(Linearizer);
 
     private Profile calibration;
 

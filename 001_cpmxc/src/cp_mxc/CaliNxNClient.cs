@@ -145,7 +145,7 @@ namespace cp_mxc
         /// channelMap must have a Channels root with Channel/Id children. Each id resolves to an
         /// unmanaged channel index, where -1 means unmapped.
         /// </summary>
-        virtual public void GetLinearisationInterface(String channelMap, ref IPrinterLinearisation linInterface)
+        virtual public void GetLinearisationInterface(String channelMap, out IPrinterLinearisation linInterface)
         {
             _channelsMapping = null;
             XmlDocument m_xmldoc = new XmlDocument();
@@ -185,7 +185,7 @@ namespace cp_mxc
             _context.UsePrinterLin=on;
         }
 
-        virtual public void GetNoOfChannels(ref int noOfChannels)
+        virtual public void GetNoOfChannels(out int noOfChannels)
         {
             if (_channelsMapping != null)
             {

@@ -86,9 +86,9 @@ namespace cp_mxc
             }
 
 	        engine = new ProfileNxNEngine(iEngine);
-	        // The engine calls back into this object for ink limits and black handling, so the
+	        // The engine calls back into this object for the colour table and black handling, so the
 	        // calibration must be assigned first.
-	        engine.Init((IInkLimiter)this, (IInitCalBlack)this ,calibration);
+	        engine.Init((IInitCalBlack)this, (IInitEngine)this, calibration);
         }
 
         virtual public void Init(String fName, mxcEngines iEngine)
@@ -101,7 +101,7 @@ namespace cp_mxc
             }
 
             engine = new ProfileNxNEngine(iEngine);
-            engine.Init((IInkLimiter)this, (IInitCalBlack)this, calibration);
+            engine.Init((IInitCalBlack)this, (IInitEngine)this, calibration);
         }
 
         virtual public void Init(String fName)
