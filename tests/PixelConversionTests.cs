@@ -36,6 +36,16 @@ namespace Tests
             client.Init(Sample.File);
             // At K = 100 the sample limits cyan to 60 %: min(92, 60) + 10.
             Sample.AssertPercent(Sample.Convert(client, 4, 6, 100, 0, 0, 100), 0, 70);
+
+            // The reduction list holds no black, so the grid's own black is not limited.
+            Profile profile = Sample.Load();
+            foreach (Fulcrum fulcrum in profile.Grid.AllFulcrums)
+            {
+                fulcrum[ColorSpaceDefinition.Inks.black] = 20;
+            }
+            CaliNxNClient withBlack = new CaliNxNClient();
+            withBlack.Init(profile);
+            Sample.AssertPercent(Sample.Convert(withBlack, 4, 6, 0, 0, 0, 0), 3, 20);
         }
 
         [Fact]

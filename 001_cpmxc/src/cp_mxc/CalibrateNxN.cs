@@ -151,7 +151,7 @@ namespace cp_mxc
 
         /// <summary>
         /// Returns eight per-channel limits in the range 0 to 1. Without black-axis reduction every
-        /// limit is 1.
+        /// limit is 1; with it, only the non-black inks are reduced.
         /// </summary>
         virtual public double[] limitBlack(double @in)
         {
@@ -160,6 +160,10 @@ namespace cp_mxc
             if (this.calibration.InkReductionList.Count != 0 && this.calibration.BlackAxisInkReduction)
             {
                 int blackLimitIndex = 0;
+
+                // Black and the channels without a reduction entry keep the full limit.
+                for (int x = 0; x < 8; x++)
+                    inklimit[x] = 1;
 
                 // The reduction list is expected to be stored in the same order as the non-black
                 // inks; any mismatch is rejected as corrupt data.

@@ -12,10 +12,10 @@ namespace cp_mxc
         /// inkType picks the ink channel; nCount gives the length of pResults.
         /// </summary>
         [return: MarshalAs(UnmanagedType.I4)]
-        void CalcLinForInk(Int32 inkType, Int32 nCount, [ In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] _labResult[] pResults);
+        void CalcLinForInk(Int32 inkType, Int32 nCount, [ In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] _labResult[] pResults);
 
         [return: MarshalAs(UnmanagedType.I4)]
-        void getDeltaL(Int32 inkType, Int32 nCount, [ In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] _labResult[] pResults, ref double avgdL, ref double maxdL);
+        void getDeltaL(Int32 inkType, Int32 nCount, [ In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] _labResult[] pResults, ref double avgdL, ref double maxdL);
 
         [return: MarshalAs(UnmanagedType.I4)]
         void setWhiteLinear();	

@@ -56,12 +56,8 @@ namespace cp_mxc
             [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
         protected virtual void Dispose( [MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-	        // Native objects are released only on the finalizer path; an explicit Dispose leaves
-	        // them to that path.
-	        if ( !disposing )
-	        {
-		        Cleanup();   
-	        }
+	        // Native objects are released on both paths, an explicit Dispose and the finalizer.
+	        Cleanup();   
         }
 
         public void Dispose()

@@ -113,8 +113,10 @@ namespace cp_mxc
                     output[channel] = linearisation == null ? input[source] : linearisation[channel * 65536 + input[source]];
                 }
             }
-            // The finalizer frees the native blocks, so this object must outlive the loops above.
+            // The finalizers free the native blocks and the line buffer, so this object and the
+            // context must outlive the loops above.
             GC.KeepAlive(this);
+            GC.KeepAlive(context);
         }
 
         /// <summary>

@@ -42,6 +42,11 @@ namespace cp_mxc
 	        UsePrinterLin = false;
         }
 
+        ~ProfilingContext()
+        {
+            Dispose(false);
+        }
+
         #endregion //Constructors and Destructors
 
         #region Public Unsafe Methods

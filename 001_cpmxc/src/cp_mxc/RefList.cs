@@ -118,7 +118,8 @@ namespace cp_mxc
             m_maxEntryCount = 5;
             if (g_list == null)
             {
-                g_list = new List<RefEntry>();
+                // Only the first of two racing constructors sets the list.
+                Interlocked.CompareExchange(ref g_list, new List<RefEntry>(), null);
             }
         }
 
@@ -161,7 +162,7 @@ namespace cp_mxc
 
         /// <summary>
         /// Drops dead or stale entries, then trims the list to at most 5 entries, removing the
-        /// newest extras beyond the first five.
+        /// oldest, which stand first.
         /// </summary>
         public void CheckList()
         {
@@ -195,7 +196,7 @@ namespace cp_mxc
                 {
                     RefEntry testEntry = g_list[i];
 
-                    // For example, with 7 entries the loop marks indices 5 and 6 and stops once
+                    // For example, with 7 entries the loop marks indices 0 and 1 and stops once
                     // the count reaches 5.
                     if ((g_list.Count - numWanaBe) > 0)
                     {
