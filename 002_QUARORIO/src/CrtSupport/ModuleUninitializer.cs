@@ -5,7 +5,7 @@ using System.Security;
 using System.Threading;
 using System.Collections;
 
-namespace b
+namespace CrtSupport
 {
     // This type provides a common implementation of the DomainUnload and ProcessExit handlers required
     // for module unloading.  It does so in a stack-based way so that modules are unloaded in the right
