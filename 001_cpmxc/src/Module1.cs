@@ -10,40 +10,40 @@ using quarorioCaliRaster;
 internal partial class Module1
 {
 	[FixedAddressValueType]
-	internal static d.g nativeStateA;
+	internal static CppSupport.NativeState nativeStateA;
 
 	[FixedAddressValueType]
-	internal static d.r nativeBufferA;
+	internal static CppSupport.NativeBuffer nativeBufferA;
 
 	[FixedAddressValueType]
-	internal static d.r nativeBufferB;
+	internal static CppSupport.NativeBuffer nativeBufferB;
 
 	[FixedAddressValueType]
-	internal static d.r nativeBufferC;
+	internal static CppSupport.NativeBuffer nativeBufferC;
 
 	[FixedAddressValueType]
-	internal static d.g nativeStateB;
+	internal static CppSupport.NativeState nativeStateB;
 
 	[FixedAddressValueType]
-	internal static e.Progress initializedVtables;
+	internal static CrtSupport.Progress initializedVtables;
 
 	[FixedAddressValueType]
 	internal static int uninitializationStarted;
 
 	[FixedAddressValueType]
-	internal static e.Progress initializedNative;
+	internal static CrtSupport.Progress initializedNative;
 
 	[FixedAddressValueType]
 	internal static int isInitialized;
 
 	[FixedAddressValueType]
-	internal static e.Progress initializedPerProcess;
+	internal static CrtSupport.Progress initializedPerProcess;
 
 	[FixedAddressValueType]
 	internal static bool nativeEntered;
 
 	[FixedAddressValueType]
-	internal static e.Progress initializedPerAppDomain;
+	internal static CrtSupport.Progress initializedPerAppDomain;
 
 	[FixedAddressValueType]
 	internal static unsafe delegate*<void>* __onexitend_app_domain;
@@ -74,69 +74,69 @@ internal partial class Module1
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe F32vec4* ConstructF32vec4(F32vec4* p0);
+	internal static extern unsafe F32vec4* ConstructF32vec4(F32vec4* vector);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DestroyEngine3x6(CEngineSIMD3x6* p0);
+	internal static extern unsafe void DestroyEngine3x6(CEngineSIMD3x6* engine);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe Iu16vec8* ConstructIu16vec8(Iu16vec8* p0);
+	internal static extern unsafe Iu16vec8* ConstructIu16vec8(Iu16vec8* vector);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ushort* Iu16vec8Element(Iu16vec8* p0, int p1);
+	internal static extern unsafe ushort* Iu16vec8Element(Iu16vec8* vector, int index);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe F32vec8* ConstructF32vec8(F32vec8* p0);
+	internal static extern unsafe F32vec8* ConstructF32vec8(F32vec8* vector);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe float* F32vec8Element(F32vec8* p0, int p1);
+	internal static extern unsafe float* F32vec8Element(F32vec8* vector, int index);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static unsafe void ApplyBlackProfile(CCalBlackSIMD* p0, ushort* p1, ushort* p2, uint p3)
+	internal static unsafe void ApplyBlackProfile(CCalBlackSIMD* calBlack, ushort* pInput, ushort* pTemp, uint dwPixel)
 	{
-		int stride = *(int*)((nint)p0 + CCalBlackSIMD.InputStride);
-		int kChannel = *(int*)((nint)p0 + CCalBlackSIMD.KChannel);
-		int colors = *(int*)((nint)p0 + CCalBlackSIMD.ColorCount);
-		for (uint pixel = 0; pixel < p3; pixel++)
+		int stride = *(int*)((nint)calBlack + CCalBlackSIMD.InputStride);
+		int kChannel = *(int*)((nint)calBlack + CCalBlackSIMD.KChannel);
+		int colors = *(int*)((nint)calBlack + CCalBlackSIMD.ColorCount);
+		for (uint pixel = 0; pixel < dwPixel; pixel++)
 		{
 			// Without a K channel the pixel takes the row of K level 0.
-			int k = kChannel < 0 ? 0 : p1[pixel * stride + kChannel];
-			ushort* row = (ushort*)(16 * k + 16 + (nint)p0);
+			int k = kChannel < 0 ? 0 : pInput[pixel * stride + kChannel];
+			ushort* row = (ushort*)(16 * k + 16 + (nint)calBlack);
 			for (int lane = 0; lane < 8; lane++)
 			{
-				p2[lane] = row[lane];
+				pTemp[lane] = row[lane];
 			}
 			// The K level travels to ApplyBlackLimit in the lane after the last colour.
-			p2[colors] = (ushort)k;
-			p2 += 8;
+			pTemp[colors] = (ushort)k;
+			pTemp += 8;
 		}
 	}
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static unsafe void ApplyBlackLimit(CCalBlackSIMD* p0, ushort* p1, ushort* p2, uint p3, int p4, ushort* p5)
+	internal static unsafe void ApplyBlackLimit(CCalBlackSIMD* calBlack, ushort* pTemp, ushort* pOutput, uint dwPixel, int numColors, ushort* linearisation)
 	{
-		int stride = *(int*)((nint)p0 + CCalBlackSIMD.OutputStride);
-		double* limits = (double*)((nint)p0 + CCalBlackSIMD.Limits);
-		for (uint pixel = 0; pixel < p3; pixel++)
+		int stride = *(int*)((nint)calBlack + CCalBlackSIMD.OutputStride);
+		double* limits = (double*)((nint)calBlack + CCalBlackSIMD.Limits);
+		for (uint pixel = 0; pixel < dwPixel; pixel++)
 		{
-			ushort* black = p1 + 8 * pixel;
-			ushort* output = p2 + pixel * stride;
-			int k = black[p4];
-			for (int channel = 0; channel < p4; channel++)
+			ushort* black = pTemp + 8 * pixel;
+			ushort* output = pOutput + pixel * stride;
+			int k = black[numColors];
+			for (int channel = 0; channel < numColors; channel++)
 			{
 				// The colour is capped at this K level's limit, then the black row is added.
 				double value = Math.Min(output[channel], limits[channel * 65536 + k] * 65535.0) + black[channel];
 				output[channel] = (ushort)(Math.Min(value, 65535.0) + 0.5);
-				if (p5 != null)
+				if (linearisation != null)
 				{
-					output[channel] = p5[channel * 65536 + output[channel]];
+					output[channel] = linearisation[channel * 65536 + output[channel]];
 				}
 			}
 		}
@@ -144,23 +144,23 @@ internal partial class Module1
 
 	[DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* LocalFree(void* p0);
+	internal static extern unsafe void* LocalFree(void* block);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void delete(void* p0, uint p1);
+	internal static extern unsafe void delete(void* block, uint size);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DeleteSized(void* p0, uint p1);
+	internal static extern unsafe void DeleteSized(void* block, uint size);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.exception* CopyException(std.exception* p0, std.exception* p1);
+	internal static extern unsafe std.exception* CopyException(std.exception* exception, std.exception* other);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DestroyException(std.exception* p0);
+	internal static extern unsafe void DestroyException(std.exception* exception);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
@@ -171,9 +171,9 @@ internal partial class Module1
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static unsafe void DestroyLins(cp_mxc.Lins* p0)
+	internal static unsafe void DestroyLins(cp_mxc.Lins* lin)
 	{
-		DeleteBlock(p0);
+		DeleteBlock(lin);
 	}
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
@@ -182,33 +182,33 @@ internal partial class Module1
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* _aligned_malloc(uint p0, uint p1);
+	internal static extern unsafe void* _aligned_malloc(uint size, uint alignment);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static unsafe void* NewBlock(uint p0)
+	internal static unsafe void* NewBlock(uint size)
 	{
-		return Marshal.AllocHGlobal((nint)p0).ToPointer();
+		return Marshal.AllocHGlobal((nint)size).ToPointer();
 	}
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static unsafe void DeleteBlock(void* p0)
+	internal static unsafe void DeleteBlock(void* block)
 	{
-		Marshal.FreeHGlobal((nint)p0);
+		Marshal.FreeHGlobal((nint)block);
 	}
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* NewArray(uint p0);
+	internal static extern unsafe void* NewArray(uint size);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DeleteArray(void* p0);
+	internal static extern unsafe void DeleteArray(void* block);
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void _aligned_free(void* p0);
+	internal static extern unsafe void _aligned_free(void* block);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
@@ -220,7 +220,7 @@ internal partial class Module1
 
 	[DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern void Sleep(uint p0);
+	internal static extern void Sleep(uint milliseconds);
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
@@ -236,7 +236,7 @@ internal partial class Module1
 
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
 	internal static unsafe double GetInkPercentage(CEngineSIMDNxNBase* engine, int value, int maximum)
 	{
@@ -266,7 +266,7 @@ internal partial class Module1
 		// Limit values are stored as planes of 65,536 doubles, one plane per channel: each plane
 		// is 524,288 bytes (65,536 × 8), and the table starts 1,048,640 bytes past the object.
 		// Within a plane, an input level has a stride of 8 bytes.
-		CCalBlackSIMD* limitColumn = (CCalBlackSIMD*)((nint)calBlack + 1048640);
+		CCalBlackSIMD* limitColumn = (CCalBlackSIMD*)((nint)calBlack + CCalBlackSIMD.Limits);
 		int channel;
 		double[] limits;
 		CCalBlackSIMD* limitEntry;
@@ -439,17 +439,17 @@ internal partial class Module1
 
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new e.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new CrtSupport.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
 	{
-		throw new e.ModuleLoadException(errorMessage);
+		throw new CrtSupport.ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
 	{
-		throw new e.ModuleLoadException(errorMessage, innerException);
+		throw new CrtSupport.ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterModuleUninitializer(EventHandler handler)
@@ -468,17 +468,8 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool __scrt_is_safe_for_managed_code()
 	{
-		int result;
 		// This reports true only when the native DllMain reason is greater than 1.
-		if (__scrt_native_dllmain_reason > 1u)
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return (byte)result != 0;
+		return __scrt_native_dllmain_reason > 1u;
 	}
 
 	[SecuritySafeCritical]
@@ -492,31 +483,22 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	internal static bool NeedsInitialization()
 	{
-		int result;
 		// Initialization is needed on the first entry, or else when the native startup state is
 		// still uninitialized.
-		if (!ga() || ec)
+		if (!IsModuleUninitialized() || ec)
 		{
-			if (gb() && !ej && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
-			{
-				result = 1;
-			}
-			else
-			{
-				result = 0;
-			}
+			return IsNativeUninitialized() && !ej && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
 		}
 		else
 		{
-			result = 1;
+			return true;
 		}
-		return (byte)((uint)result & 1u) != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeInitialized()
 	{
-		return ea;
+		return nativeInitialized;
 	}
 
 	internal static void ResetInitialized()
@@ -536,36 +518,36 @@ internal partial class Module1
 
 	internal static void ResetPerAppDomain()
 	{
-		initializedPerAppDomain = e.Progress.NotStarted;
+		initializedPerAppDomain = CrtSupport.Progress.NotStarted;
 	}
 
 	internal static void ResetPerProcess()
 	{
-		initializedPerProcess = e.Progress.NotStarted;
+		initializedPerProcess = CrtSupport.Progress.NotStarted;
 	}
 
 	internal static void ResetVtables()
 	{
-		initializedVtables = e.Progress.NotStarted;
+		initializedVtables = CrtSupport.Progress.NotStarted;
 	}
 
 	internal static void ResetNative()
 	{
-		initializedNative = e.Progress.NotStarted;
+		initializedNative = CrtSupport.Progress.NotStarted;
 	}
 
 	[SecuritySafeCritical]
-	internal static unsafe void InitializeDefaultAppDomain(e.LanguageSupport* support)
+	internal static unsafe void InitializeDefaultAppDomain(CrtSupport.LanguageSupport* support)
 	{
-		SetRootString((af*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		ge();
+		SetRootString((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		FinishPerAppDomain();
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe void InitializeUninitializer(e.LanguageSupport* support)
+	internal static unsafe void InitializeUninitializer(CrtSupport.LanguageSupport* support)
 	{
-		SetRootString((af*)support, "The C++ module failed to load during registration for the unload events.\n");
+		SetRootString((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(DomainUnload);
 	}
 
@@ -580,11 +562,11 @@ internal partial class Module1
 	{
 		_exit_callback();
 		ec = false;
-		if (eg)
+		if (nativeStartedHere)
 		{
 			_cexit();
 			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-			eg = false;
+			nativeStartedHere = false;
 		}
 		ej = false;
 		return 0;
@@ -600,11 +582,11 @@ internal partial class Module1
 		// only for the domain that brings it to zero.
 		if (isInitialized != 0 && Interlocked.Exchange(ref uninitializationStarted, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref ed) == 0;
+			bool last = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallbacks();
-			if (flag)
+			if (last)
 			{
-				gv();
+				ResetProcess();
 			}
 		}
 	}
@@ -612,17 +594,17 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	internal static unsafe void Cleanup(e.LanguageSupport* support, Exception innerException)
+	internal static unsafe void Cleanup(CrtSupport.LanguageSupport* support, Exception innerException)
 	{
 		try
 		{
 			// Any exception raised during cleanup is reported together with the original load
 			// failure instead of hiding it.
-			bool last = Interlocked.Decrement(ref ed) == 0;
+			bool last = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallbacks();
 			if (last)
 			{
-				gv();
+				ResetProcess();
 			}
 		}
 		catch (Exception ex)
@@ -636,28 +618,28 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal static unsafe e.LanguageSupport* ConstructLanguageSupport(e.LanguageSupport* support)
+	internal static unsafe CrtSupport.LanguageSupport* ConstructLanguageSupport(CrtSupport.LanguageSupport* support)
 	{
-		AllocateRoot((af*)support);
+		AllocateRoot((gcroot*)support);
 		return support;
 	}
 
 	[SecurityCritical]
-	internal static unsafe void DestructLanguageSupport(e.LanguageSupport* support)
+	internal static unsafe void DestructLanguageSupport(CrtSupport.LanguageSupport* support)
 	{
-		FreeRoot((af*)support);
+		FreeRoot((gcroot*)support);
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe void Initialize(e.LanguageSupport* support)
+	internal static unsafe void Initialize(CrtSupport.LanguageSupport* support)
 	{
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetRootString((af*)support, "The C++ module failed to load.\n");
+			SetRootString((gcroot*)support, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -666,10 +648,10 @@ internal partial class Module1
 			{
 				// The increment sits in a finally block so it cannot be skipped by an asynchronous
 				// abort. The flag then tells the catch blocks whether Cleanup must undo it.
-				Interlocked.Increment(ref ed);
+				Interlocked.Increment(ref domainCount);
 				flag = true;
 			}
-			gs(support);
+			InitializeModule(support);
 		}
 		catch (Exception innerException)
 		{
@@ -679,7 +661,7 @@ internal partial class Module1
 			}
 			// The message comes from the most recent SetRootString, so the error names the
 			// initialization stage that failed.
-			ThrowModuleLoadException(GetRootString((af*)support), innerException);
+			ThrowModuleLoadException(GetRootString((gcroot*)support), innerException);
 		}
 		catch
 		{
@@ -687,12 +669,12 @@ internal partial class Module1
 			{
 				Cleanup(support, null);
 			}
-			ThrowModuleLoadException(GetRootString((af*)support), null);
+			ThrowModuleLoadException(GetRootString((gcroot*)support), null);
 		}
 	}
 
 	[SecuritySafeCritical]
-	internal static unsafe string GetRootString(af* root)
+	internal static unsafe string GetRootString(gcroot* root)
 	{
 		// The root holds a GCHandle stored as a 32-bit int. AllocateRoot must have run first, and
 		// FreeRoot zeroes the root, so reading it after that fails.
@@ -703,7 +685,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe af* SetRootString(af* root, string target)
+	internal static unsafe gcroot* SetRootString(gcroot* root, string target)
 	{
 		IntPtr ptr = new IntPtr(*(int*)root);
 		GCHandle fromIntPtr = GCHandle.FromIntPtr(ptr);
@@ -713,7 +695,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe void FreeRoot(af* root)
+	internal static unsafe void FreeRoot(gcroot* root)
 	{
 		IntPtr ptr = new IntPtr(*(int*)root);
 		GCHandle fromIntPtr = GCHandle.FromIntPtr(ptr);
@@ -723,7 +705,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal static unsafe af* AllocateRoot(af* root)
+	internal static unsafe gcroot* AllocateRoot(gcroot* root)
 	{
 		// The handle is allocated empty; SetRootString fills in its target later. On a 64-bit
 		// process, the int cast would truncate the handle.
@@ -749,7 +731,7 @@ internal partial class Module1
 	internal static unsafe void SetLock(object value)
 	{
 		lockHandle = null;
-		hi(value);
+		AllocateLockHandle(value);
 	}
 
 	[DebuggerStepThrough]
@@ -757,16 +739,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockInitialized()
 	{
-		int result;
-		if (hj() == null)
-		{
-			result = 0;
-		}
-		else
-		{
-			result = 1;
-		}
-		return (byte)result != 0;
+		return GetLockObject() != null;
 	}
 
 	[DebuggerStepThrough]
@@ -790,7 +763,7 @@ internal partial class Module1
 		lockCount--;
 		if (lockCount == 0)
 		{
-			hk();
+			FreeLockHandle();
 		}
 	}
 
@@ -814,16 +787,15 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (InitializeLock() == flag)
+		if (InitializeLock())
 		{
 			// 128 bytes holds 32 four-byte entries, which matches the size of 32. The list pointer
 			// is kept encoded, so it must be decoded before use.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			et = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-			ex = et;
-			eu = 32u;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
@@ -833,8 +805,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (InitializeLock() == flag)
+		if (InitializeLock())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
@@ -850,7 +821,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetModuleHandle()
 	{
-		return typeof(e.ThisModule).Module.ModuleHandle;
+		return typeof(CrtSupport.ThisModule).Module.ModuleHandle;
 	}
 
 	[SecurityCritical]

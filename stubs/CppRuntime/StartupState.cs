@@ -4,20 +4,20 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace d
+namespace CppSupport
 {
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	internal struct g
+	internal struct NativeState
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	internal struct r
+	internal struct NativeBuffer
 	{
 	}
 }
 
-namespace e
+namespace CrtSupport
 {
 	internal enum Progress
 	{
@@ -37,7 +37,7 @@ namespace e
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct af
+internal struct gcroot
 {
 }
 
@@ -50,58 +50,58 @@ internal enum __scrt_native_startup_state
 
 internal partial class Module1
 {
-	internal static bool ea;
+	internal static bool nativeInitialized;
 	internal static bool ec;
-	internal static bool eg;
+	internal static bool nativeStartedHere;
 	internal static bool ej;
-	internal static int ed;
-	internal static uint eu;
-	internal static unsafe delegate*<void>* et;
-	internal static unsafe delegate*<void>* ex;
+	internal static int domainCount;
+	internal static uint __exit_list_size;
+	internal static unsafe delegate*<void>* __onexitbegin_m;
+	internal static unsafe delegate*<void>* __onexitend_m;
 	internal static uint __scrt_native_dllmain_reason;
 	internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
 	// True while this module has not been initialized yet.
-	internal static bool ga()
+	internal static bool IsModuleUninitialized()
 	{
 		return isInitialized == 0;
 	}
 
 	// True while the native half has not been started.
-	internal static bool gb()
+	internal static bool IsNativeUninitialized()
 	{
-		return !ea;
+		return !nativeInitialized;
 	}
 
-	internal static void ge()
+	internal static void FinishPerAppDomain()
 	{
-		initializedPerAppDomain = e.Progress.Finished;
+		initializedPerAppDomain = CrtSupport.Progress.Finished;
 	}
 
-	internal static unsafe void gs(e.LanguageSupport* support)
+	internal static unsafe void InitializeModule(CrtSupport.LanguageSupport* support)
 	{
 		InitializeDefaultAppDomain(support);
 		InitializeUninitializer(support);
 		isInitialized = 1;
 	}
 
-	internal static void gv()
+	internal static void ResetProcess()
 	{
 		ResetPerProcess();
 		ResetNative();
 	}
 
-	internal static unsafe void hi(object value)
+	internal static unsafe void AllocateLockHandle(object value)
 	{
 		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	internal static unsafe object hj()
+	internal static unsafe object GetLockObject()
 	{
 		return lockHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
 	}
 
-	internal static unsafe void hk()
+	internal static unsafe void FreeLockHandle()
 	{
 		if (lockHandle != null)
 		{

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 
 #endregion
 
-namespace e
+namespace CrtSupport
 {
 	#region ModuleLoadException
 
