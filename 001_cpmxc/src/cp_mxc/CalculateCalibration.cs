@@ -26,10 +26,9 @@ namespace cp_mxc
     unsafe private static Guid FromGUID(_GUID* guid)
     {
       byte* bytes = (byte*)guid;
-      Guid retVal = new Guid(*(UInt32*)bytes, *(UInt16*)(bytes + 4),
+      return new Guid(*(UInt32*)bytes, *(UInt16*)(bytes + 4),
         *(UInt16*)(bytes + 6), bytes[8], bytes[9], bytes[10],
         bytes[11], bytes[12], bytes[13], bytes[14], bytes[15]);
-      return retVal;
     }
         
     public CalculateCalibration()
@@ -148,7 +147,7 @@ namespace cp_mxc
     {  
       try
       {
-        ILinearizer m_Linearizer = Activator.CreateInstance(_typeLinearizer) as ILinearizer;
+        ILinearizer linearizer = Activator.CreateInstance(_typeLinearizer) as ILinearizer;
         int nRedPlatesCount = 0, nOrangePlatesCount = 0, nGreenPlatesCount = 0;
         int nBluePlatesCount = 0, nVioletPlatesCount = 0;
         _labResult[] pTargetValues = null, pInterR = null;
@@ -254,7 +253,7 @@ namespace cp_mxc
         }
         // The interpolated samples come back in pInterR. Each ink is read from the same column it
         // was packed into above.
-        m_Linearizer.linearize(nTotalCount, pTargetValues, nCount, pResults, 21, pInterR);
+        linearizer.linearize(nTotalCount, pTargetValues, nCount, pResults, 21, pInterR);
         
         double[] xVals =  new double[21];
         double[] yValsR =  new double[21]; double[] yValsO = new double[21];
@@ -379,8 +378,6 @@ namespace cp_mxc
       Lab[] sortLab = null;
       AkimaLab myAkimaLab = null;
       Fulcrum current;
-      ArgumentException e1 = null;
-      Exception e = null;
       try
       {
         if (inkType != (int)ColorSpaceDefinition.Inks.CS9)
@@ -394,7 +391,7 @@ namespace cp_mxc
         {
           throw new ArgumentException("White is missing in the calibration");
         }
-        ILinearizer m_Linearizer = Activator.CreateInstance(_typeLinearizer) as ILinearizer;
+        ILinearizer linearizer = Activator.CreateInstance(_typeLinearizer) as ILinearizer;
         int nTotalValues = this.calibration.LinCorr.AllFulcrums.GetLength(0);
         pTargetValues = new _labResult[nTotalValues];
         pInterWhite = new _labResult[21];
@@ -427,7 +424,7 @@ namespace cp_mxc
         }
         
          
-        m_Linearizer.linearize(nTotalValues, pTargetValues, nCount, pResults, 21, pInterWhite);
+        linearizer.linearize(nTotalValues, pTargetValues, nCount, pResults, 21, pInterWhite);
         xVals = new double[21];
         yVals = new double[21];
         for (int i = 0; i < 21; i++)
@@ -483,13 +480,11 @@ namespace cp_mxc
       }
       catch (ArgumentException ae)
       {
-        e1 = ae;
-        throw e1;
+        throw ae;
       }
       catch (Exception ex)
       {
-        e = ex;
-        throw e;
+        throw ex;
       }
     }
 
@@ -715,16 +710,16 @@ namespace cp_mxc
       if (this.isCsB()) { nBluePlatesCount = this.calibration.GamutCMYB.InkSteps.Length; };
       if (this.isCsV()) { nVioletPlatesCount = this.calibration.GamutCMYV.InkSteps.Length; };
       
-      double[]  xVals =  new double[nRedPlatesCount];
-      double[] yVals = new double[nOrangePlatesCount];
-      double[] zVals = new double[nGreenPlatesCount];
-      double[] pVals = new double[nBluePlatesCount];
-      double[] cVals = new double[nVioletPlatesCount];
-      Lab[] values = new Lab[nRedPlatesCount];
-      Lab[] values2 = new Lab[nOrangePlatesCount];
-      Lab[] values3 = new Lab[nGreenPlatesCount];
-      Lab[] values4 = new Lab[nBluePlatesCount];
-      Lab[] values5 = new Lab[nVioletPlatesCount];
+      double[]  xValsR =  new double[nRedPlatesCount];
+      double[] xValsO = new double[nOrangePlatesCount];
+      double[] xValsG = new double[nGreenPlatesCount];
+      double[] xValsB = new double[nBluePlatesCount];
+      double[] xValsV = new double[nVioletPlatesCount];
+      Lab[] valuesR = new Lab[nRedPlatesCount];
+      Lab[] valuesO = new Lab[nOrangePlatesCount];
+      Lab[] valuesG = new Lab[nGreenPlatesCount];
+      Lab[] valuesB = new Lab[nBluePlatesCount];
+      Lab[] valuesV = new Lab[nVioletPlatesCount];
 
       AkimaLab myAkimaLabR, myAkimaLabO, myAkimaLabG, myAkimaLabB, myAkimaLabV;
       Lab target;
@@ -735,50 +730,50 @@ namespace cp_mxc
         {
           // Ramp x values use the same 100/(n-1) spacing as the CalcNewLin targets, so the two
           // agree on each ink step's coverage.
-          xVals[i] = i * (100.0 / ((double)nRedPlatesCount - 1));
-          values[i] = calibration.GamutCMYR[0, 0, 0, i];
+          xValsR[i] = i * (100.0 / ((double)nRedPlatesCount - 1));
+          valuesR[i] = calibration.GamutCMYR[0, 0, 0, i];
         }
       };
       if (this.isCsO())
       {
         for (int i = 0; i < nOrangePlatesCount; i++)
         {
-          yVals[i] = i * (100.0 / ((double)nOrangePlatesCount - 1));
-          values2[i] = calibration.GamutCMYO[0, 0, 0, i];
+          xValsO[i] = i * (100.0 / ((double)nOrangePlatesCount - 1));
+          valuesO[i] = calibration.GamutCMYO[0, 0, 0, i];
         }
       };
       if (this.isCsG())
       {
         for (int i = 0; i < nGreenPlatesCount; i++)
         {
-          zVals[i] = i * (100.0 / ((double)nGreenPlatesCount - 1));
-          values3[i] = calibration.GamutCMYG[0, 0, 0, i];
+          xValsG[i] = i * (100.0 / ((double)nGreenPlatesCount - 1));
+          valuesG[i] = calibration.GamutCMYG[0, 0, 0, i];
         }
       };
       if (this.isCsB())
       {
         for (int i = 0; i < nBluePlatesCount; i++)
         {
-          pVals[i] = i * (100.0 / ((double)nBluePlatesCount - 1));
-          values4[i] = calibration.GamutCMYB[0, 0, 0, i];
+          xValsB[i] = i * (100.0 / ((double)nBluePlatesCount - 1));
+          valuesB[i] = calibration.GamutCMYB[0, 0, 0, i];
         }
       };
       if (this.isCsV())
       {
         for (int i = 0; i < nVioletPlatesCount; i++)
         {
-          cVals[i] = i * (100.0 / ((double)nVioletPlatesCount - 1));
-          values5[i] = calibration.GamutCMYV[0, 0, 0, i];
+          xValsV[i] = i * (100.0 / ((double)nVioletPlatesCount - 1));
+          valuesV[i] = calibration.GamutCMYV[0, 0, 0, i];
         }
       };
       
       // Interpolators are built for every ink, including absent ones. Only those of inks that are
       // present are evaluated below.
-      myAkimaLabR = new AkimaLab(xVals, values);
-      myAkimaLabO = new AkimaLab(yVals, values2);
-      myAkimaLabG = new AkimaLab(zVals, values3);
-      myAkimaLabB = new AkimaLab(pVals, values4);
-      myAkimaLabV = new AkimaLab(cVals, values5);
+      myAkimaLabR = new AkimaLab(xValsR, valuesR);
+      myAkimaLabO = new AkimaLab(xValsO, valuesO);
+      myAkimaLabG = new AkimaLab(xValsG, valuesG);
+      myAkimaLabB = new AkimaLab(xValsB, valuesB);
+      myAkimaLabV = new AkimaLab(xValsV, valuesV);
       for (int i = 0; i < nCount; i++)
       {
         target = new Lab();

@@ -33,9 +33,9 @@ namespace cp_mxc
         {
             _caliToUse = null;
             // A null context means Cleanup has already run; this check keeps Dispose repeatable.
-            if (null != (System.IDisposable)_context)
+            if (null != _context)
             {
-                ((System.IDisposable)_context).Dispose();
+                _context.Dispose();
             }
             _context = null;
             _channelsMapping = null;            

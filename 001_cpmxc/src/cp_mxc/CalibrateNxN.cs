@@ -88,7 +88,7 @@ namespace cp_mxc
 	        engine = new ProfileNxNEngine(iEngine);
 	        // The engine calls back into this object for the colour table and black handling, so the
 	        // calibration must be assigned first.
-	        engine.Init((IInitCalBlack)this, (IInitEngine)this, calibration);
+	        engine.Init(this, this, calibration);
         }
 
         virtual public void Init(String fName, mxcEngines iEngine)
@@ -101,7 +101,7 @@ namespace cp_mxc
             }
 
             engine = new ProfileNxNEngine(iEngine);
-            engine.Init((IInitCalBlack)this, (IInitEngine)this, calibration);
+            engine.Init(this, this, calibration);
         }
 
         virtual public void Init(String fName)

@@ -11,7 +11,7 @@ namespace cp_mxc
     partial class ProfileNxNEngine : IProfileNxNEngine, IDisposable
     {
         private unsafe IEngineSIMDNxN* pEngine;
-        private unsafe IEngineCalBlack* pEngine2;
+        private unsafe IEngineCalBlack* pEngineCalBlack;
         private unsafe Lins* lin;
 
         private QUARORIO.ColorManagement.Profile.Profile calibration;
@@ -25,12 +25,12 @@ namespace cp_mxc
         private unsafe void Cleanup()
         {
             Module1.deleteEngineProfileNxN(pEngine);
-            Module1.deleteEngineProfileCalBlack(pEngine2);
+            Module1.deleteEngineProfileCalBlack(pEngineCalBlack);
             Module1.freeLin(lin);
 
-	        pEngine=(IEngineSIMDNxN *) 0;
-            pEngine2 = (IEngineCalBlack*)0;
-            lin = (Lins*)0; 
+	        pEngine = null;
+            pEngineCalBlack = null;
+            lin = null;
         }
 
         #endregion //Unsafe Methods
@@ -39,9 +39,9 @@ namespace cp_mxc
 
         unsafe public ProfileNxNEngine(mxcEngines iEngine)
         {
-	        pEngine=(IEngineSIMDNxN *) 0;
-            pEngine2 = (IEngineCalBlack*)0;
-            lin = (Lins*)0;
+	        pEngine = null;
+            pEngineCalBlack = null;
+            lin = null;
             usedEngine = iEngine;
         }
 

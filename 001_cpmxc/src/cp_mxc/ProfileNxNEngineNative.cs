@@ -68,7 +68,7 @@ namespace cp_mxc
             CCalBlackSIMD* calBlack = (CCalBlackSIMD*)Module1.NewBlock(CCalBlackSIMD.Size);
             *(int*)((nint)calBlack + CCalBlackSIMD.ColorCount) = colors;
             Module1.InitializeBlack(calBlack, pICalblack);
-            pEngine2 = (IEngineCalBlack*)calBlack;
+            pEngineCalBlack = (IEngineCalBlack*)calBlack;
 
             lin = Module1.GetLinsInstance();
             ushort* table = (ushort*)lin;
@@ -91,7 +91,7 @@ namespace cp_mxc
         public unsafe void Profile(uint pixelInLine, uint inTotalPixels, uint outTotalPixels, ushort* pInput, ushort* pOutput, ProfilingContext context)
         {
             CEngineSIMDNxNBase* engine = (CEngineSIMDNxNBase*)pEngine;
-            CCalBlackSIMD* calBlack = (CCalBlackSIMD*)pEngine2;
+            CCalBlackSIMD* calBlack = (CCalBlackSIMD*)pEngineCalBlack;
             ushort* linearisation = context.UsePrinterLin ? (ushort*)lin : null;
             for (uint pixel = 0; pixel < pixelInLine; pixel++)
             {

@@ -27,7 +27,7 @@ namespace cp_mxc
 	        Module1._aligned_free(pLineBuffer);
 	        // Reset to null so a second FreeAllocations, from Dispose followed by the finalizer
 	        // path, does not free the same block twice.
-	        pLineBuffer = (ushort *) 0;
+	        pLineBuffer = null;
 	        lineBufferSize = 0;
         }
 
@@ -37,7 +37,7 @@ namespace cp_mxc
 
         public unsafe ProfilingContext()
         {
-	        pLineBuffer = (ushort*) 0;
+	        pLineBuffer = null;
 	        lineBufferSize = 0;
 	        UsePrinterLin = false;
         }

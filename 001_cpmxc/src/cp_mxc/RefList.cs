@@ -54,8 +54,6 @@ namespace cp_mxc
         [return: MarshalAs(UnmanagedType.U1)]
         public bool IsEntry(String profilePathName,[MarshalAs(UnmanagedType.U1)] bool paperTintSimulation)
         {
-            bool value = true;
-
             try
             {
                 DateTime newCreate = File.GetCreationTime(profilePathName);
@@ -63,7 +61,7 @@ namespace cp_mxc
 
                 // Tint setting is part of the key, because the tint is removed from the loaded
                 // data.
-                if (profilePathName == m_profilePathName && m_ref.IsAlive == value && newCreate == m_createTime && m_writeTime == newWrite && _paperTintSimulation==paperTintSimulation)
+                if (profilePathName == m_profilePathName && m_ref.IsAlive && newCreate == m_createTime && m_writeTime == newWrite && _paperTintSimulation==paperTintSimulation)
                 {
                     return (true);
                 }
@@ -78,11 +76,10 @@ namespace cp_mxc
 
         public CalibrateNxN GetCalibration()
         {
-            bool value = true;
             CalibrateNxN returnObj;
             try
             {
-                if (m_ref.IsAlive == value)
+                if (m_ref.IsAlive)
                 {
                     // Target can be collected between IsAlive and this read, so null is still
                     // possible.
@@ -166,8 +163,6 @@ namespace cp_mxc
         /// </summary>
         public void CheckList()
         {
-            bool value=true;
-
             List<int> indexList = new List<int>();
             try
             {
@@ -175,7 +170,7 @@ namespace cp_mxc
 
                 for (int i = 0; i < g_list.Count; i++)
                 {
-                    if (g_list[i].IsReadyForDelete() == value)
+                    if (g_list[i].IsReadyForDelete())
                     {
                         // Indices are kept in descending order so that RemoveAt does not shift the
                         // ones still to be removed.
@@ -194,8 +189,6 @@ namespace cp_mxc
                 int numWanaBe = m_maxEntryCount;
                 for (int i = 0; i < g_list.Count; i++)
                 {
-                    RefEntry testEntry = g_list[i];
-
                     // For example, with 7 entries the loop marks indices 0 and 1 and stops once
                     // the count reaches 5.
                     if ((g_list.Count - numWanaBe) > 0)
