@@ -36,27 +36,27 @@ namespace QUARORIO.PrinterProfile
 		/// </summary>
 		public int GetStatisticSize()
 		{
-			int p;
-			QUARORIO.ColorManagement.Profile.Profile Profile = m_mxcProfile;
-			QUARORIO.ColorManagement.Fulcrum Fulcrum;
-			if (Profile != null)
+			int columns;
+			QUARORIO.ColorManagement.Profile.Profile profile = m_mxcProfile;
+			QUARORIO.ColorManagement.Fulcrum fulcrum;
+			if (profile != null)
 			{
 				// Only the first fulcrum of the grid is inspected, so all fulcrums are assumed to
 				// share its channel counts and colour space; an empty grid would throw here.
-				Fulcrum = Profile.Grid.AllFulcrums[0];
+				fulcrum = profile.Grid.AllFulcrums[0];
 				// One extra column is counted unless the value colour space is spot, Pantone,
 				// opacity, embossing or standard colour.
-				int nindex = ((Fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.Spot_Colors) && (Fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.Pantone_Colors) &&
-					(Fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.Opacity_Metrics) && (Fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.EmbossingData) &&
-					(Fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.StandardColor)) ? 1
+				int extraColumn = ((fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.Spot_Colors) && (fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.Pantone_Colors) &&
+					(fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.Opacity_Metrics) && (fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.EmbossingData) &&
+					(fulcrum.Value.CS != ColorSpaceDefinition.ColorSpaceTypes.StandardColor)) ? 1
 					: 0;
 				// Example: 4 index channels and 3 value channels in a counted colour space give 4
 				// + 7 + (1 + 3) = 15 columns.
-				p = Fulcrum.Index.Values.Length + 7 + (nindex + Fulcrum.Value.Values.Length);
+				columns = fulcrum.Index.Values.Length + 7 + (extraColumn + fulcrum.Value.Values.Length);
 			}
 			else
-				p = 14;
-			return p;
+				columns = 14;
+			return columns;
 		}
 
 		/// <summary>
@@ -149,8 +149,8 @@ namespace QUARORIO.PrinterProfile
 		/// </summary>
 		private QUARORIO.ColorManagement.Profile.Profile GetMxcProfile(string filepathname)
 		{
-			QUARORIO.ColorManagement.Profile.ProfileSerializer Serializer = new QUARORIO.ColorManagement.Profile.ProfileSerializer();
-			return Serializer.ReadProfile(filepathname);
+			QUARORIO.ColorManagement.Profile.ProfileSerializer serializer = new QUARORIO.ColorManagement.Profile.ProfileSerializer();
+			return serializer.ReadProfile(filepathname);
 		}
 
 		/// <summary>
