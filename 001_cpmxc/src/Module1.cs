@@ -312,19 +312,19 @@ internal partial class Module1
 		// byte 1,048,592.
 		ushort* ptr = (ushort*)(16 * in1 + 16 + (nint)calBlack);
 		*(short*)ptr = (short)((uint)(out0 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out1 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out2 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out3 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out4 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out5 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out6 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out7 * 655.35 + 0.5) & 0xFFFF);
 	}
 
@@ -367,19 +367,19 @@ internal partial class Module1
 	{
 		ushort* ptr = (ushort*)(16 * in1 + 16 + (nint)calBlack);
 		*(short*)ptr = (short)((uint)(out0 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out1 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out2 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out3 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out4 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out5 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out6 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out7 * 655.35 + 0.5) & 0xFFFF);
 	}
 
@@ -421,19 +421,19 @@ internal partial class Module1
 	{
 		ushort* ptr = (ushort*)(16 * in1 + 16 + (nint)calBlack);
 		*(short*)ptr = (short)((uint)(out0 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out1 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out2 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out3 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out4 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out5 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out6 * 655.35 + 0.5) & 0xFFFF);
-		ptr = (ushort*)((nint)ptr + 2);
+		ptr++;
 		*(short*)ptr = (short)((uint)(out7 * 655.35 + 0.5) & 0xFFFF);
 	}
 
